@@ -170,6 +170,13 @@ namespace ServerDemo
                     string sSecretKey = PublicFuction.CNullToStr((new SystemParamValue()).getParamValue("30350208", "3"));
                     CryptoHelper.SM2CryptoUtil sm2 = new CryptoHelper.SM2CryptoUtil(sSecretKey, sSourceId);
                     string[] responseArr = request.Split(new string[] { "|+|" }, StringSplitOptions.RemoveEmptyEntries);
+                    //验证签名
+                    if (!sm2.Verify2(responseArr[1], responseArr[0]))
+                    {
+                        common.AddLog(payCenterName + "交易验证失败", 2);
+                        Response.Write("fail");
+                        return;
+                    }
                     //对取值进行解密
                     string textToDecryptHex = sm2.Decrypt2(responseArr[1]);
                     JObject jsonResult = (JObject)JsonConvert.DeserializeObject(textToDecryptHex);
@@ -309,6 +316,7 @@ namespace ServerDemo
                     {
                         common.AddLog(payCenterName + "信E付POS解密密钥未配置", 2);
                         Response.Write("fail");
+                        return;
                     }
                     new Common().AddLog("信E付POS解密密钥已读取",2);
                     //解析支付通知
@@ -492,6 +500,7 @@ namespace ServerDemo
                         string message = string.Format(payCenterName + " 物业系统销账光大支付 订单号：{0} 订单号：{1} 交易状态：{2} 销账结果：{3}", sOrderNo, sTradeNo, sTradeStatus, payRet);
                         common.AddLog(message);
                         Response.Write("ok");
+                        return;
 
                     }
                 }
@@ -507,6 +516,7 @@ namespace ServerDemo
                         , sOrderNo, sTradeNo, sTradeStatus, payRet);
                     common.AddLog(message);
                     Response.Write("SUCCESS");
+                    return;
                 }
                 else
                 {
@@ -514,6 +524,7 @@ namespace ServerDemo
                     {
                         common.AddLog(payCenterName + "商户商品名称格式不正确", 2);
                         Response.Write("fail");
+                        return;
                     }
                 }
                 if (sTradeStatus == "TRADE_FINISHED")

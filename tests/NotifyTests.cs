@@ -141,7 +141,7 @@ namespace ServerDemo.Tests
         {
             string orderNo = NewOrder();
             string reqdata = "{\"merOrderNo\":\"" + orderNo + "\",\"order_status\":\"3\",\"transacNo\":\"G9\",\"payType\":\"1\"}";
-            Assert.Equal("oksuccess", Post(Form("reqdata", Convert.ToBase64String(Encoding.UTF8.GetBytes(reqdata)), "sign", "S9")));
+            Assert.Equal("ok", Post(Form("reqdata", Convert.ToBase64String(Encoding.UTF8.GetBytes(reqdata)), "sign", "S9")));
             AssertPaid(orderNo, "98");
         }
 
@@ -149,7 +149,7 @@ namespace ServerDemo.Tests
         public void UnionPayBillPaidByWeChatIsWrittenOff()
         {
             string orderNo = NewOrder();
-            Assert.Equal("SUCCESSsuccess", Post(Form("billNo", "3194" + orderNo, "billStatus", "PAID", "targetSys", "WXPay")));
+            Assert.Equal("SUCCESS", Post(Form("billNo", "3194" + orderNo, "billStatus", "PAID", "targetSys", "WXPay")));
             AssertPaid(orderNo, "345");
         }
 
@@ -166,11 +166,13 @@ namespace ServerDemo.Tests
         }
 
         [Fact]
-        public void AlipayMobileNotificationIsVerifiedAndWrittenOff()
+        public void AlipayMobileNotificationIsVerifiedAndWrittenOffOnlyWhenItsSubjectNamesThePrecinct()
         {
-            string orderNo = NewOrder();
+            string orderNo = NewOrder(), withoutPrecinct = NewOrder();
             Assert.Equal("success", Post(AlipayMobile(orderNo, Setting("AlipayKey"))));
             AssertPaid(orderNo, "99");
+            Assert.Equal("fail", Post(AlipayMobile(withoutPrecinct, Setting("AlipayKey"), "P1")));
+            Assert.Equal(0, Convert.ToInt32(Order(withoutPrecinct)["Status"]));
         }
 
         [Fact]
@@ -211,8 +213,8 @@ namespace ServerDemo.Tests
                 ((ECPrivateKeyParameters)key.Private).D.ToString(16));
             try
             {
-                string paid = NewOrder(), unpaid = NewOrder();
-                string[] answer = Post(Sm2Callback(key.Public, "W" + paid, "02")).Split(new[] { "|+|" }, StringSplitOptions.None);
+                string paid = NewOrder(), unpaid = NewOrder(), forged = NewOrder();
+                string[] answer = Post(Sm2Callback(key, "W" + paid, "02")).Split(new[] { "|+|" }, StringSplitOptions.None);
                 JObject reply = JObject.Parse(Encoding.UTF8.GetString(Sm2(false, key.Private, Hex.Decode(answer[1]))));
                 Assert.Equal("000000", (string)reply["head"]["respCode"]);
                 Assert.Equal("M1", (string)reply["head"]["msgId"]);
@@ -222,8 +224,10 @@ namespace ServerDemo.Tests
                 Assert.True(signer.VerifySignature(Hex.Decode(answer[0])));
                 AssertPaid(paid, "201");
 
-                Post(Sm2Callback(key.Public, "W" + unpaid, "01"));
+                Post(Sm2Callback(key, "W" + unpaid, "01"));
                 Assert.Equal(0, Convert.ToInt32(Order(unpaid)["Status"]));
+                Assert.Equal("fail", Post(Sm2Callback(key, "W" + forged, "02", "00")));
+                Assert.Equal(0, Convert.ToInt32(Order(forged)["Status"]));
             }
             finally
             {
@@ -252,10 +256,10 @@ namespace ServerDemo.Tests
                 + "</transaction_id><out_trade_no>" + orderNo + "</out_trade_no><result_code>SUCCESS</result_code></xml>", "text/xml");
         }
 
-        private static HttpContent AlipayMobile(string orderNo, string key)
+        private static HttpContent AlipayMobile(string orderNo, string key, string subject = Subject)
         {
-            string sign = Hash(MD5.Create(), "notify_id=N1&os=ios&out_trade_no=" + orderNo + "&subject=" + Subject + "&trade_no=A1&trade_status=TRADE_FINISHED" + key);
-            return Form("notify_id", "N1", "os", "ios", "out_trade_no", orderNo, "subject", Subject, "trade_no", "A1", "trade_status", "TRADE_FINISHED", "sign", sign, "sign_type", "MD5");
+            string sign = Hash(MD5.Create(), "notify_id=N1&os=ios&out_trade_no=" + orderNo + "&subject=" + subject + "&trade_no=A1&trade_status=TRADE_FINISHED" + key);
+            return Form("notify_id", "N1", "os", "ios", "out_trade_no", orderNo, "subject", subject, "trade_no", "A1", "trade_status", "TRADE_FINISHED", "sign", sign, "sign_type", "MD5");
         }
 
         private static HttpContent UnionPayWap(string orderNo, string secureKey)
@@ -276,10 +280,15 @@ namespace ServerDemo.Tests
             return Form("sysid", "S3", "timestamp", timestamp, "rps", rps, "sign", Convert.ToBase64String(signer.GenerateSignature()));
         }
 
-        private static HttpContent Sm2Callback(AsymmetricKeyParameter publicKey, string orderNo, string orderStatus)
+        /// <summary>Signed by the bank's key unless a forged signature is given.</summary>
+        private static HttpContent Sm2Callback(AsymmetricCipherKeyPair key, string orderNo, string orderStatus, string forgedSign = null)
         {
             string json = "{\"head\":{\"msgId\":\"M1\",\"channelId\":\"C1\"},\"body\":{\"orderNo\":\"" + orderNo + "\",\"orderStatus\":\"" + orderStatus + "\"}}";
-            return Body("x|+|" + Hex.ToHexString(Sm2(true, publicKey, Encoding.UTF8.GetBytes(json))), "text/plain");
+            string cipher = Hex.ToHexString(Sm2(true, key.Public, Encoding.UTF8.GetBytes(json)));
+            SM2Signer signer = new SM2Signer();
+            signer.Init(true, new ParametersWithID(key.Private, Encoding.UTF8.GetBytes("SRC192")));
+            signer.BlockUpdate(Encoding.UTF8.GetBytes(cipher), 0, cipher.Length);
+            return Body((forgedSign ?? Hex.ToHexString(signer.GenerateSignature())) + "|+|" + cipher, "text/plain");
         }
 
         private static byte[] Sm2(bool encrypt, ICipherParameters key, byte[] data)

@@ -1,5 +1,5 @@
 // Stand-in for the bank's SM2 helper (CryptoHelper.SM2CryptoUtil), which can't be had here: hands the SM2
-// work (sm2p256v1, BouncyCastle's default cipher layout, SM3withSM2 signatures) to BouncyCastle.
+// work (sm2p256v1, BouncyCastle's default cipher layout, SM3withSM2 signatures and their check) to BouncyCastle.
 using System.Text;
 using Org.BouncyCastle.Asn1.GM;
 using Org.BouncyCastle.Crypto.Engines;
@@ -59,6 +59,18 @@ namespace CryptoHelper
             byte[] data = Encoding.UTF8.GetBytes(text);
             signer.BlockUpdate(data, 0, data.Length);
             return Hex.ToHexString(signer.GenerateSignature());
+        }
+
+        /// <summary>
+        /// 验证 Hex 格式的 SM3withSM2 签名（用户 ID 为 sourceId）
+        /// </summary>
+        public bool Verify2(string text, string signHex)
+        {
+            SM2Signer signer = new SM2Signer();
+            signer.Init(false, new ParametersWithID(publicKey, userId));
+            byte[] data = Encoding.UTF8.GetBytes(text);
+            signer.BlockUpdate(data, 0, data.Length);
+            return signer.VerifySignature(Hex.Decode(signHex));
         }
     }
 }

@@ -86,7 +86,6 @@ namespace ServerDemo
                 //验证参数
                 if (sArrayNotifyData.Count > 0)
                 {
-                    string apth = HttpContext.Current.Server.MapPath(AllInConfig.CertPath);
                     result = AllInUtil.verify(sArrayNotifyData["strSign"], sArrayNotifyData["sign"]);
                 }
                 else
@@ -932,7 +931,6 @@ namespace ServerDemo
         public string GetData()
         {
             string s = "";
-            long curpos = System.Web.HttpContext.Current.Request.InputStream.Position;
             System.Web.HttpContext.Current.Request.InputStream.Position = 0;
             using (var stream = System.Web.HttpContext.Current.Request.InputStream)
             {
@@ -1001,7 +999,7 @@ namespace ServerDemo
                     flag = 10;
                 }
 
-                new Common().AddLog(("回调参数" + req),2) ;
+                new Common().AddLog("回调参数" + req, 2);
 
             }
 

@@ -177,8 +177,8 @@ namespace ServerDemo
                         return;
                     }
                     //对取值进行解密
-                    string textToDecryptHex = sm2.Decrypt2(responseArr[1]);
-                    JObject jsonResult = (JObject)JsonConvert.DeserializeObject(textToDecryptHex);
+                    string decryptedText = sm2.Decrypt2(responseArr[1]);
+                    JObject jsonResult = (JObject)JsonConvert.DeserializeObject(decryptedText);
                     if (PublicFuction.CNullToStr(jsonResult["body"]["orderStatus"]) == "02")
                     {
                         //交易成功回调
@@ -217,18 +217,18 @@ namespace ServerDemo
             }
             #endregion
 
-            bool bnew = true;
+            bool bVerified = true;
             if (payType != 5 && payType != 6 && payType != 7 && payType != 8 && payType != 9 && payType != 10)
             {
                 #region//提交到支付宝
 
                 Notify aliNotify = new Notify(sPrecinctShortName);
-                bnew = this.GetPostAndVerify(payType, common, aliNotify);
+                bVerified = this.GetPostAndVerify(payType, common, aliNotify);
 
                 #endregion
             }
 
-            if (bnew)
+            if (bVerified)
             {
                 string sOrderNo = "";
                 string sTradeNo = "";
@@ -393,12 +393,12 @@ namespace ServerDemo
                 else if (payType == 9)
                 {
                     var encode = Encoding.GetEncoding("UTF-8"); //使用的编码格式
-                    string requst = MidStrEx_New(request, "reqdata=", "&");
-                    requst = HttpUtility.UrlDecode(requst);//先解url编码
-                    common.AddLog("光大支付reqdata：" + requst);
-                    requst = encode.GetString(Convert.FromBase64String(requst));//再解base64
-                    common.AddLog("光大支付reqdata解析：" + requst);
-                    var dict = JsonConvert.DeserializeObject<Dictionary<string, string>>(requst);
+                    string reqdata = MidStrEx_New(request, "reqdata=", "&");
+                    reqdata = HttpUtility.UrlDecode(reqdata);//先解url编码
+                    common.AddLog("光大支付reqdata：" + reqdata);
+                    reqdata = encode.GetString(Convert.FromBase64String(reqdata));//再解base64
+                    common.AddLog("光大支付reqdata解析：" + reqdata);
+                    var dict = JsonConvert.DeserializeObject<Dictionary<string, string>>(reqdata);
                     sOrderNo = dict["merOrderNo"];
                     sTradeStatus = dict["order_status"];
                     sTradeNo = dict["transacNo"];

@@ -238,7 +238,7 @@ namespace ServerDemo
 
                 string orderId = "";
                 string payOrderId = "";
-                string PayType = "";
+                string channelPayType = "";
                 string tradeType = "";
                 decimal tradeFee = 0;
                 DateTime dt = DateTime.Now;
@@ -343,7 +343,7 @@ namespace ServerDemo
                         sTradeNo = PublicFuction.CNullToStr(additionalInfo.transSerial);//POS交易流水号
                         orderId = PublicFuction.CNullToStr(model.orderId);//订单号
                         payOrderId = PublicFuction.CNullToStr(model.payOrderId);//第三方订单号
-                        PayType = PublicFuction.CNullToStr(additionalInfo.channelType);//通道类型
+                        channelPayType = PublicFuction.CNullToStr(additionalInfo.channelType);//通道类型
                         tradeType = PublicFuction.CNullToStr(model.tradeType);//业务类型
                         tradeFee = PublicFuction.CNullToDec(model.merchantFee) / 100;//交易金额
                         SydeBex.BLL.Charge.ChargeOrder chargeBLL = new SydeBex.BLL.Charge.ChargeOrder();
@@ -402,7 +402,7 @@ namespace ServerDemo
                     sOrderNo = dict["merOrderNo"];
                     sTradeStatus = dict["order_status"];
                     sTradeNo = dict["transacNo"];
-                    PayType = dict["payType"];
+                    channelPayType = dict["payType"];
                 }
                 else if (payType == 10)
                 {
@@ -426,7 +426,7 @@ namespace ServerDemo
         P1061支付宝正扫（26,None）
         P1062支付宝反扫（26,None）
         */
-                        PayType = request.Contains("WXPay") ? "345" : "346";
+                        channelPayType = request.Contains("WXPay") ? "345" : "346";
                     }
                     else
                     {
@@ -436,7 +436,7 @@ namespace ServerDemo
                             sTradeStatus = "PAID";
                         }
 
-                        PayType = "345";
+                        channelPayType = "345";
                     }   
                 }
                 #endregion
@@ -475,22 +475,22 @@ namespace ServerDemo
                         string newPayType = "";
                         string sNewPayType = "100";
                         //光大使用微信支付
-                        if (PayType == "1")
+                        if (channelPayType == "1")
                         {
                             sNewPayType = "98";
                         }
                         //中行使用杭州通联公司微信支付
-                        if (PayType == "2")
+                        if (channelPayType == "2")
                         {
                             sNewPayType = "112";
                         }
                         //中行使用杭州通联公司支付宝支付
-                        if (PayType == "3")
+                        if (channelPayType == "3")
                         {
                             sNewPayType = "113";
                         }
                         //中行使用易生公司支付宝支付
-                        if (PayType == "5")
+                        if (channelPayType == "5")
                         {
                             sNewPayType = "217";
                         }
@@ -509,7 +509,7 @@ namespace ServerDemo
                     string newPayType = "";
                     string payRet = cDao.AlipayCharge(sOrderNo, 0, ""
                         , "", 0, sTradeNo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
-                        ,sTradeStatus, 0, PayType, 0, "", ""
+                        ,sTradeStatus, 0, channelPayType, 0, "", ""
                         , "0", "", "", 1, 0, 0, "", ref newPayType);
                     string message = string.Format(payCenterName + " 物业系统销账 订单号：{0} 通联订单号：{1} 交易状态：{2} 销账结果：{3}"
                         , sOrderNo, sTradeNo, sTradeStatus, payRet);
@@ -601,7 +601,7 @@ namespace ServerDemo
                     //信E付POS 销账
                     sTradeStatus = "TRADE_SUCCESS";
                     string newPayType = "103";
-                    if(PayType == "0074")
+                    if(channelPayType == "0074")
                     {
                         if(tradeType == "pay.weixin.micropay"){
                             newPayType = "1032"; //微信被扫
@@ -609,19 +609,19 @@ namespace ServerDemo
                             newPayType = "1031"; //微信主扫
                         }
                     }
-                    if(PayType == "0031" || PayType == "0053" || PayType == "0030" || PayType == "0046")
+                    if(channelPayType == "0031" || channelPayType == "0053" || channelPayType == "0030" || channelPayType == "0046")
                     {
                         newPayType = "1032"; //微信被扫
                     }
-                    if(PayType == "0051" || PayType == "0052" || PayType == "0061")
+                    if(channelPayType == "0051" || channelPayType == "0052" || channelPayType == "0061")
                     {
                         newPayType = "1031"; //微信主扫
                     }
-                    if(PayType == "0024")
+                    if(channelPayType == "0024")
                     {
                         newPayType = "1"; //支付宝主扫
                     }
-                    if(PayType == "0035")
+                    if(channelPayType == "0035")
                     {
                         newPayType = "4"; //支付宝被扫
                     }
@@ -632,13 +632,13 @@ namespace ServerDemo
                         "trade_no：" + sTradeNo +
                         "orderId：" + orderId +
                         "payOrderId：" + payOrderId +
-                        "channelType：" + PayType +
+                        "channelType：" + channelPayType +
                         "tradeType：" + tradeType);
-                    string returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", PayType, orderId, payOrderId, tradeFee, ref newPayTypes);
+                    string returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", channelPayType, orderId, payOrderId, tradeFee, ref newPayTypes);
                     if(returnMsg == "2004" || returnMsg == "2005")
                     {
                         Thread.Sleep(30000); //返回交易处理中则等30秒再次销账
-                        returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", PayType, orderId, payOrderId, tradeFee, ref newPayTypes);
+                        returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", channelPayType, orderId, payOrderId, tradeFee, ref newPayTypes);
                     }
                     string message = string.Format(payCenterName + " 物业系统销账 订单号：{0} 信E付POS订单号：{1} 交易状态：{2} 销账结果：{3}", sOrderNo, sTradeNo, sTradeStatus, returnMsg);
                     common.AddLog(message);
@@ -660,7 +660,7 @@ namespace ServerDemo
                     
                     
                     string newPayTypes = "";
-                    string returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", PayType, orderId, payOrderId, tradeFee, ref newPayTypes);
+                    string returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", channelPayType, orderId, payOrderId, tradeFee, ref newPayTypes);
                     string message = string.Format(payCenterName + " 物业系统销账 订单号：{0} 易生订单号：{1} 交易状态：{2} 销账结果：{3}", sOrderNo, sTradeNo, sTradeStatus, returnMsg);
                     common.AddLog(message);
                     var jsonSign = "{\"resultcode\":\"00\"}";
@@ -680,7 +680,7 @@ namespace ServerDemo
                     }
                     
                     string newPayTypes = "";
-                    string returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, dt.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", PayType, orderId, payOrderId, tradeFee, ref newPayTypes);
+                    string returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, dt.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", channelPayType, orderId, payOrderId, tradeFee, ref newPayTypes);
                     string message = string.Format(payCenterName + " 物业系统销账 订单号：{0} 通联收银宝订单号：{1} 交易状态：{2} 销账结果：{3}", sOrderNo, sTradeNo, sTradeStatus, returnMsg);
                     common.AddLog(message);
                     cDao.AlipaySendMail(sOrderNo, sTradeNo);
@@ -702,7 +702,7 @@ namespace ServerDemo
                     }
                 
                     string newPayTypes = "";
-                    string returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, dt.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", PayType, orderId, payOrderId, tradeFee, ref newPayTypes);
+                    string returnMsg = cDao.AlipayCharge(sOrderNo, 0, "", 0, sTradeNo, dt.ToString("yyyy-MM-dd HH:mm:ss"), sTradeStatus, 0, newPayType, isUsingDBAccess, strPrecinctShortName, "", "0", channelPayType, orderId, payOrderId, tradeFee, ref newPayTypes);
                     string message = string.Format(payCenterName + " 物业系统销账 订单号：{0} 易生订单号：{1} 交易状态：{2} 销账结果：{3}", sOrderNo, sTradeNo, sTradeStatus, returnMsg);
                     common.AddLog(message);
                     var jsonResult = "{\"tradeRetCode\":\"000000\"}";
